@@ -103,6 +103,18 @@ namespace FentaTec.Updater
         {
             return "FentaTec-Updater a été lancé avec des paramètres invalides.\n\nDétail : " + detail;
         }
+        public static string ArgUnknown(string arg)
+        {
+            return "paramètre inconnu « " + arg + " »";
+        }
+        public static string ArgMissing(string name)
+        {
+            return "le paramètre " + name + " est manquant ou sans valeur";
+        }
+        public static string ArgInvalid(string name, string value)
+        {
+            return "valeur invalide pour " + name + " : « " + value + " »";
+        }
         public static string TrustApplied(int profiles)
         {
             // Zero profiles means no AutoCAD profile existed to update, so the text tells the user
@@ -144,6 +156,74 @@ namespace FentaTec.Updater
     }
 
     internal enum UpdaterMode { Update = 0, ApplyTrust = 1, RemoveTrust = 2, RepairTrust = 3 }
+
+    /// <summary>
+    /// Ligne de commande, commutateurs sans casse :
+    ///   -version V -url URL -sha256 HEX64 -bundle DIR [-size OCTETS] [-pid PID]
+    ///   -trust apply|remove|repair -bundle DIR
+    /// </summary>
+    internal sealed class Options
+    {
+        public UpdaterMode Mode;
+        public string      Version;
+        public string      Url;
+        public long        Size;
+        public string      Sha256;
+        public string      BundleDir;
+        public int         AcadPid;
+
+        /// <exception cref="ArgumentException">Message en français, affiché tel quel.</exception>
+        public static Options Parse(string[] args)
+        {
+            Options o = new Options();
+            for (int i = 0; i < args.Length; i += 2)
+            {
+                string name = args[i].ToLowerInvariant();
+                string value = i + 1 < args.Length ? args[i + 1] : "";
+                switch (name)
+                {
+                    case "-version": o.Version   = value; break;
+                    case "-url":     o.Url       = value; break;
+                    case "-bundle":  o.BundleDir = value; break;
+                    case "-sha256":
+                        if (value.Length != 64 || !IsHex(value)) throw new ArgumentException(Strings.ArgInvalid(name, value));
+                        o.Sha256 = value.ToLowerInvariant();
+                        break;
+                    case "-size":
+                        if (!long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out o.Size))
+                            throw new ArgumentException(Strings.ArgInvalid(name, value));
+                        break;
+                    case "-pid":
+                        if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out o.AcadPid))
+                            throw new ArgumentException(Strings.ArgInvalid(name, value));
+                        break;
+                    case "-trust":
+                        switch (value.ToLowerInvariant())
+                        {
+                            case "apply":  o.Mode = UpdaterMode.ApplyTrust;  break;
+                            case "remove": o.Mode = UpdaterMode.RemoveTrust; break;
+                            case "repair": o.Mode = UpdaterMode.RepairTrust; break;
+                            default: throw new ArgumentException(Strings.ArgInvalid(name, value));
+                        }
+                        break;
+                    default: throw new ArgumentException(Strings.ArgUnknown(args[i]));
+                }
+            }
+            if (string.IsNullOrEmpty(o.BundleDir)) throw new ArgumentException(Strings.ArgMissing("-bundle"));
+            if (o.Mode != UpdaterMode.Update) return o;
+            if (string.IsNullOrEmpty(o.Version)) throw new ArgumentException(Strings.ArgMissing("-version"));
+            if (string.IsNullOrEmpty(o.Url))     throw new ArgumentException(Strings.ArgMissing("-url"));
+            if (o.Sha256 == null)                throw new ArgumentException(Strings.ArgMissing("-sha256"));
+            return o;
+        }
+
+        private static bool IsHex(string s)
+        {
+            foreach (char c in s)
+                if (!Uri.IsHexDigit(c)) return false;
+            return true;
+        }
+    }
 
     /// <summary>Interface visible. Un seul thread UI ; le travail lourd est dans Task.Run.</summary>
     internal sealed class UpdateForm : Form
@@ -424,7 +504,7 @@ namespace FentaTec.Updater
         /// Processus acad.exe de la session COURANTE (avec ou sans fenêtre),
         /// PID et MainWindowTitle dans <paramref name="description"/>.
         /// </summary>
-        private static int DescribeRunningAutoCad(out string description)
+        internal static int DescribeRunningAutoCad(out string description)
         {
             StringBuilder sb = new StringBuilder();
             int n = 0;
@@ -483,6 +563,160 @@ namespace FentaTec.Updater
             _bar.Style = ProgressBarStyle.Continuous;
             // Clamped because ProgressBar.Value throws outside Minimum..Maximum (0..100 here).
             _bar.Value = Math.Max(0, Math.Min(100, s.Percent));
+        }
+    }
+
+    /// <summary>Journal technique : une ligne horodatée par étape. N'échoue jamais.</summary>
+    internal static class Log
+    {
+        public static readonly string Path = System.IO.Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "FentaTec", "FentaTec-Updater.log");
+        private static readonly object Gate = new object();
+
+        public static void Write(string message)
+        {
+            Write(message, null);
+        }
+
+        public static void Write(string message, Exception e)
+        {
+            try
+            {
+                string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) +
+                              "  " + message + (e == null ? "" : " — " + e) + Environment.NewLine;
+                lock (Gate)
+                {
+                    Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
+                    File.AppendAllText(Path, line, Encoding.UTF8);
+                }
+            }
+            catch { /* le journal ne doit jamais faire échouer la mise à jour */ }
+        }
+    }
+
+    internal static class Downloader
+    {
+        /// <summary>
+        /// Écrit <paramref name="url"/> dans <paramref name="path"/> en calculant le SHA-256 au fil
+        /// de l'eau. Renvoie l'empreinte en hexadécimal minuscule.
+        /// </summary>
+        public static string Download(string url, string path, long size,
+                                      Action<long, long> progress, CancellationToken ct)
+        {
+            Log.Write("DOWNLOAD: " + url);
+            try
+            {
+                System.Net.WebRequest req = System.Net.WebRequest.Create(url);
+                // Annuler interrompt aussi une lecture bloquée sur un serveur muet.
+                using (ct.Register(req.Abort))
+                using (System.Net.WebResponse resp = req.GetResponse())
+                using (Stream src = resp.GetResponseStream())
+                using (FileStream dst = File.Create(path))
+                using (SHA256 sha = SHA256.Create())
+                {
+                    long total = resp.ContentLength > 0 ? resp.ContentLength : size;
+                    long received = 0;
+                    byte[] buf = new byte[81920];
+                    int n;
+                    while ((n = src.Read(buf, 0, buf.Length)) > 0)
+                    {
+                        ct.ThrowIfCancellationRequested();
+                        dst.Write(buf, 0, n);
+                        sha.TransformBlock(buf, 0, n, null, 0);
+                        received += n;
+                        progress(received, total);
+                    }
+                    sha.TransformFinalBlock(buf, 0, 0);
+                    string hex = BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
+                    Log.Write("DOWNLOAD: " + received + " octets reçus, SHA-256 " + hex);
+                    return hex;
+                }
+            }
+            catch (Exception e) when (!(e is OperationCanceledException))
+            {
+                // Une lecture interrompue par Annuler reste une annulation.
+                ct.ThrowIfCancellationRequested();
+                throw new IOException(Strings.ErrDownload + " : " + e.Message, e);
+            }
+        }
+
+        /// <summary>Taille (si connue), empreinte, archive zip, PackageContents.xml à la racine.</summary>
+        public static void Verify(string zip, long size, string sha256, string actualSha)
+        {
+            long actual = new FileInfo(zip).Length;
+            if (size > 0 && actual != size) throw new InvalidDataException(Strings.ErrSizeMismatch(size, actual));
+            if (!string.Equals(sha256, actualSha, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException(Strings.ErrHashMismatch);
+            ZipArchive archive;
+            try { archive = ZipFile.OpenRead(zip); }
+            catch (InvalidDataException e) { throw new InvalidDataException(Strings.ErrNotAZip, e); }
+            using (archive)
+            {
+                if (archive.GetEntry("PackageContents.xml") == null)
+                    throw new InvalidDataException(Strings.ErrNoPackageContents);
+            }
+            Log.Write("VERIFY: OK");
+        }
+    }
+
+    /// <summary>La version précédente n'a pas pu être remise en place : le bundle est absent.</summary>
+    internal sealed class RestoreFailedException : Exception
+    {
+        public string BackupDir { get; private set; }
+        public string BundleDir { get; private set; }
+
+        public RestoreFailedException(string backupDir, string bundleDir, string message, Exception inner)
+            : base(message, inner)
+        {
+            BackupDir = backupDir;
+            BundleDir = bundleDir;
+        }
+    }
+
+    internal static class BundleSwap
+    {
+        /// <summary>
+        /// Extrait l'archive à côté du bundle, renomme le bundle en DIR.bak, met le nouveau en
+        /// place, puis supprime DIR.bak. En cas d'échec, DIR.bak reprend sa place.
+        /// </summary>
+        public static void Install(string zip, string bundleDir, CancellationToken ct)
+        {
+            string staging = bundleDir + ".new";
+            string bak = bundleDir + ".bak";
+            try
+            {
+                if (Directory.Exists(staging)) Directory.Delete(staging, true);
+                ZipFile.ExtractToDirectory(zip, staging);
+                Log.Write("INSTALL: archive extraite dans " + staging);
+                ct.ThrowIfCancellationRequested();
+
+                bool hadBundle = Directory.Exists(bundleDir);
+                if (hadBundle)
+                {
+                    if (Directory.Exists(bak)) Directory.Delete(bak, true);
+                    try { Directory.Move(bundleDir, bak); }
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                    {
+                        throw new IOException(Strings.ErrLocked(bundleDir), e);
+                    }
+                }
+                try { Directory.Move(staging, bundleDir); }
+                catch (Exception e)
+                {
+                    if (!hadBundle) throw;
+                    Log.Write("INSTALL: échec de la mise en place, restauration de " + bak, e);
+                    try { Directory.Move(bak, bundleDir); }
+                    catch (Exception e2) { throw new RestoreFailedException(bak, bundleDir, e.Message, e2); }
+                    throw new IOException(e.Message + " — " + Strings.ErrRestored, e);
+                }
+                if (hadBundle) Directory.Delete(bak, true);
+            }
+            finally
+            {
+                try { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
+                catch (Exception e) { Log.Write("INSTALL: dossier temporaire non supprimé : " + staging, e); }
+            }
         }
     }
      // ─────────────────────────────────────────────────────────────
@@ -707,6 +941,77 @@ namespace FentaTec.Updater
             // "/" becomes "\" after trimming, so "C:/X/" and "C:\X" normalise to the same string;
             // comparison is case-insensitive.
             return r.Replace('/', '\\');
+        }
+    }
+
+    internal static class Program
+    {
+        [STAThread]
+        internal static int Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Log.Write("START: " + string.Join(" ", args));
+
+            Options opts;
+            try { opts = Options.Parse(args); }
+            catch (ArgumentException e)
+            {
+                Log.Write("ARGUMENTS: " + e.Message);
+                MessageBox.Show(Strings.BadArguments(e.Message), Strings.AppTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
+            if (opts.Mode != UpdaterMode.Update) return RunTrust(opts);
+
+            // Une seule mise à jour à la fois pour la session.
+            bool created;
+            using (Mutex mutex = new Mutex(true, @"Local\FentaTec-Updater", out created))
+            {
+                if (!created)
+                {
+                    Log.Write("REFUS: une mise à jour est déjà en cours.");
+                    MessageBox.Show(Strings.AlreadyRunning, Strings.AlreadyRunningTitle,
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return 1;
+                }
+                UpdateForm form = new UpdateForm(opts);
+                Application.Run(form);
+                Log.Write("FIN: code de sortie " + form.ExitCode);
+                return form.ExitCode;
+            }
+        }
+
+        /// <summary>apply et remove sont silencieux (installeur) ; repair parle à l'utilisateur.</summary>
+        private static int RunTrust(Options opts)
+        {
+            bool repair = opts.Mode == UpdaterMode.RepairTrust;
+            try
+            {
+                if (opts.Mode == UpdaterMode.RemoveTrust) { TrustManager.Remove(opts.BundleDir); return 0; }
+                if (!repair) { TrustManager.Apply(opts.BundleDir); return 0; }
+
+                string running;
+                if (UpdateForm.DescribeRunningAutoCad(out running) > 0)
+                {
+                    Log.Write("TRUST: réparation refusée, AutoCAD est ouvert : " + running);
+                    MessageBox.Show(Strings.TrustAutoCadRunning, Strings.TrustTitle,
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return 1;
+                }
+                TrustResult res = TrustManager.Apply(opts.BundleDir);
+                MessageBox.Show(Strings.TrustApplied(res.ProfilesChanged), Strings.TrustTitle,
+                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Log.Write("TRUST: échec", e);
+                if (repair)
+                    MessageBox.Show(Strings.TrustFailed(e.Message, Log.Path), Strings.TrustTitle,
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return 1;
+            }
         }
     }
 }
