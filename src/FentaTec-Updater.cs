@@ -367,6 +367,8 @@ namespace FentaTec.Updater
                 await Task.Run(() => Downloader.Verify(zip, _opts.Size, _opts.Sha256, actualSha), _cts.Token);
 
                 // ── 3. Point de non-retour : on remplace le bundle ──
+                // Un Annuler reçu pendant la vérification compte encore.
+                _cts.Token.ThrowIfCancellationRequested();
                 _pointOfNoReturn = true;
                 _cancel.Enabled = false;
                 Render(new Status(Strings.InstallHeader, "", -1));
@@ -431,15 +433,18 @@ namespace FentaTec.Updater
                 catch (InvalidOperationException) { /* idem */ }
                 if (acad != null)
                 {
-                    Log.Write("WAIT: attente du PID " + pid);
-                    // Cancellation is checked every 400 ms, so Cancel takes effect within about
-                    // that delay while waiting on the PID.
-                    while (!acad.HasExited)
+                    using (acad)
                     {
-                        ct.ThrowIfCancellationRequested();
-                        Thread.Sleep(400);
+                        Log.Write("WAIT: attente du PID " + pid);
+                        // Cancellation is checked every 400 ms, so Cancel takes effect within about
+                        // that delay while waiting on the PID.
+                        while (!acad.HasExited)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            Thread.Sleep(400);
+                        }
+                        Log.Write("WAIT: PID " + pid + " terminé");
                     }
-                    Log.Write("WAIT: PID " + pid + " terminé");
                 }
             }
 
