@@ -451,10 +451,10 @@ namespace FentaTec.Updater
             // Autres instances AutoCAD encore ouvertes (l'utilisateur peut en
             // avoir plusieurs).
             bool waitingLogged = false;       // première ligne du journal seulement
-            bool offerOffered = false;        // proposition d'installer quand même, une fois
-            // This holds the moment the by-name wait began. The "install anyway" offer appears
-            // once ForceOfferAfter (3 minutes) has elapsed since then.
-            DateTime deadline = DateTime.UtcNow;
+            bool forceOffered = false;        // proposition d'installer quand même, une fois
+            // The "install anyway" offer appears once ForceOfferAfter (3 minutes) has elapsed
+            // since the by-name wait began.
+            DateTime waitStarted = DateTime.UtcNow;
             while (true)
             {
                 ct.ThrowIfCancellationRequested();
@@ -482,13 +482,13 @@ namespace FentaTec.Updater
 
                 // The offer is made and logged only once. Every later pass keeps reporting the
                 // "stuck" status so the button stays visible.
-                if (!offerOffered && DateTime.UtcNow - deadline >= ForceOfferAfter)
+                if (!forceOffered && DateTime.UtcNow - waitStarted >= ForceOfferAfter)
                 {
-                    offerOffered = true;
+                    forceOffered = true;
                     Log.Write("WAIT: attente > " + (int)ForceOfferAfter.TotalMinutes +
                               " min — proposition d'installer quand même. Encore présents : " + remaining);
                 }
-                progress.Report(offerOffered
+                progress.Report(forceOffered
                     ? new Status(Strings.WaitingHeader, Strings.WaitingStuck(Shorten(remaining)), -1, true)
                     : new Status(Strings.WaitingHeader, Strings.WaitingOtherInstances, -1));
                 // Each pass re-enumerates the processes, so instances opened or closed during the
