@@ -342,7 +342,7 @@ namespace FentaTec.Updater
             // block deletes the file whatever the outcome.
             string zip = Path.Combine(Path.GetTempPath(),
                 "FentaTec-" + _opts.Version + "-" + Guid.NewGuid().ToString("N") + ".zip");
-            var progress = new Progress<Status>(Render);
+            IProgress<Status> progress = new Progress<Status>(Render);
 
             try
             {
@@ -358,7 +358,7 @@ namespace FentaTec.Updater
                 Render(new Status(Strings.DownloadHeader, Strings.DownloadProgress(0, _opts.Size), 0));
                 string actualSha = await Task.Run(() => Downloader.Download(
                         _opts.Url, zip, _opts.Size,
-                        (received, total) => ((IProgress<Status>)progress).Report(new Status(Strings.DownloadHeader,
+                        (received, total) => progress.Report(new Status(Strings.DownloadHeader,
                             Strings.DownloadProgress(received, total),
                             total > 0 ? (int)(received * 100 / total) : 0)),
                         _cts.Token), _cts.Token);
