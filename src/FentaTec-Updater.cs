@@ -51,7 +51,7 @@ namespace FentaTec.Updater
         public const string VerifyHeader    = "Vérification du fichier téléchargé…";
         public const string InstallHeader   = "Installation en cours — ne fermez pas cette fenêtre.";
 
-        public static string SuccessTitle   = "Mise à jour terminée";
+        public const string SuccessTitle    = "Mise à jour terminée";
         public static string Success(string version)
         {
             return "FentaTec a été mis à jour vers la version " + version + ".\n\n" +
