@@ -245,9 +245,9 @@ namespace FentaTec.Updater
             }
         }
 
-         private readonly Options                _opts;
-         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
-         private volatile bool                   _forceInstall;
+        private readonly Options                _opts;
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private volatile bool                   _forceInstall;
         /// <summary>
         /// Set only once verification has passed. After that, closing the window no longer cancels.
         /// </summary>
@@ -724,7 +724,7 @@ namespace FentaTec.Updater
             }
         }
     }
-     // ─────────────────────────────────────────────────────────────
+    // ─────────────────────────────────────────────────────────────
     // -trust : gestion de TrustedPaths
     // ─────────────────────────────────────────────────────────────
     internal sealed class TrustResult
